@@ -697,7 +697,7 @@ namespace AzureADXS.Logic
                 var client = NewRestClient(uriString);
                 RestRequest request = new RestRequest().AddHeader("Authorization", "Bearer " + m_accessToken);
 
-                RestResponse<AzureUsersResponse> response = client.ExecuteGet<AzureUsersResponse>(request);
+                RestResponse<AzureUserResponse> response = client.ExecuteGet<AzureUserResponse>(request);
                 if (response.ErrorException != null || !response.IsSuccessful)
                 {
                     HandleAndThrowError(response.Content, response.StatusCode, "GetGroupUserMembers");
