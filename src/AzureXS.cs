@@ -227,7 +227,7 @@ namespace AzureADXS.Logic
         public List<AzureApplication> GetApplication(string applicationName)
         {
             string uriString =
-                $"https://graph.microsoft.com/v1.0/applications/{applicationName}";
+                $"https://graph.microsoft.com/v1.0/applications?$filter=displayName eq '{applicationName}'";
             if (ExtendedLoggingEnabled)
             {
                 m_logger.Debug(uriString);
@@ -274,7 +274,7 @@ namespace AzureADXS.Logic
             List<AzureApplicationExtProperty> lstAAExtensionProperty = new List<AzureApplicationExtProperty>();
             do
             {
-                var client = new RestClient(uriString);
+                var client = NewRestClient(uriString);
                                 RestRequest request = new RestRequest().
                     AddHeader("Authorization", "Bearer " + AccessToken);
 
@@ -409,7 +409,7 @@ namespace AzureADXS.Logic
                             if (errorResponse.error != null && errorResponse.error.code != null &&
                                 string.Equals(errorResponse.error.code, "Authorization_RequestDenied"))
                             {
-                                m_logger.Info("No rights to read application names and ids. Returning empty list.");
+                                m_logger.Info("No rights to read custom security attributes. Returning empty list.");
                                 return lstResult;
                             }
                         }
