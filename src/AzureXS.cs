@@ -79,6 +79,16 @@ namespace AzureADXS.Logic
         /// </summary>
         public int LogFlags { get; set; }
 
+        /// <summary>
+        /// The address of the token endpoint's host; the tenant and token path follow it.
+        /// </summary>
+        public string LoginUrl { get; set; } = "https://login.microsoftonline.com";
+
+        /// <summary>
+        /// The address of the directory API's host; "/v1.0/..." follows it.
+        /// </summary>
+        public string GraphUrl { get; set; } = "https://graph.microsoft.com";
+
         private string GetAccessToken()
         {
             if (!TokenIsValid())
@@ -189,7 +199,7 @@ namespace AzureADXS.Logic
         private void GetNewToken()
         {
             string url =
-                $"https://login.microsoftonline.com/{m_tenantName}/oauth2/v2.0/token";
+                $"{LoginUrl}/{m_tenantName}/oauth2/v2.0/token";
             RestClient client = NewRestClient(url);
 
             RestRequest request = new RestRequest()
@@ -227,7 +237,7 @@ namespace AzureADXS.Logic
         public List<AzureApplication> GetApplication(string applicationName)
         {
             string uriString =
-                $"https://graph.microsoft.com/v1.0/applications?$filter=displayName eq '{applicationName}'";
+                $"{GraphUrl}/v1.0/applications?$filter=displayName eq '{applicationName}'";
             if (ExtendedLoggingEnabled)
             {
                 m_logger.Debug(uriString);
@@ -269,7 +279,7 @@ namespace AzureADXS.Logic
         public List<AzureApplicationExtProperty> GetApplicationExtensionProperties(string id)
         {
             string uriString =
-                $"https://graph.microsoft.com/v1.0/applications/{id}/extensionProperties";
+                $"{GraphUrl}/v1.0/applications/{id}/extensionProperties";
 
             List<AzureApplicationExtProperty> lstAAExtensionProperty = new List<AzureApplicationExtProperty>();
             do
@@ -300,7 +310,7 @@ namespace AzureADXS.Logic
         public List<AzureSchemaExtension> GetAllSchemaExtensions(string targetType = null)
         {
             List<AzureSchemaExtension> lstResult = new List<AzureSchemaExtension>();
-            string uriString = "https://graph.microsoft.com/v1.0/schemaExtensions";
+            string uriString = $"{GraphUrl}/v1.0/schemaExtensions";
             do
             {
                 RestClient client = NewRestClient(uriString);
@@ -350,7 +360,7 @@ namespace AzureADXS.Logic
         /// </summary>
         public AzureSchemaExtension GetSchemaExtension(string id)
         {
-            string uriString = "https://graph.microsoft.com/v1.0/schemaExtensions/" + id;
+            string uriString = $"{GraphUrl}/v1.0/schemaExtensions/" + id;
 
             RestClient client = NewRestClient(uriString);
 
@@ -378,7 +388,7 @@ namespace AzureADXS.Logic
         public List<AzureCustomSecurityAttribute> GetAllCustomSecurityAttributes(bool allowNoRights = false)
         {
             List<AzureCustomSecurityAttribute> lstResult = new List<AzureCustomSecurityAttribute>();
-            string uriString = "https://graph.microsoft.com/v1.0/directory/customSecurityAttributeDefinitions";
+            string uriString = $"{GraphUrl}/v1.0/directory/customSecurityAttributeDefinitions";
             if (ExtendedLoggingEnabled)
             {
                 m_logger.Debug(uriString);
@@ -432,7 +442,7 @@ namespace AzureADXS.Logic
         public List<AzureApplicationIdAndName> GetAllApplicationNamesAndId(bool allowNoRights = false)
         {
             string uriString =
-                "https://graph.microsoft.com/v1.0/applications?$select=id,displayName";
+                $"{GraphUrl}/v1.0/applications?$select=id,displayName";
             List<AzureApplicationIdAndName> lstResult = new List<AzureApplicationIdAndName>();
             if (ExtendedLoggingEnabled)
             {
@@ -493,7 +503,7 @@ namespace AzureADXS.Logic
         public List<AzureApplication> GetAllApplications()
         {
             string uriString =
-                "https://graph.microsoft.com/v1.0/applications";
+                $"{GraphUrl}/v1.0/applications";
             List<AzureApplication> lstAApp = new List<AzureApplication>();
             if (ExtendedLoggingEnabled)
             {
@@ -544,7 +554,7 @@ namespace AzureADXS.Logic
         public List<AzureGroup> GetAllGroups()
         {
             List<AzureGroup> resultAzureGroups = new List<AzureGroup>();
-            string uriString = "https://graph.microsoft.com/v1.0/groups";
+            string uriString = $"{GraphUrl}/v1.0/groups";
             if (ExtendedLoggingEnabled)
             {
                 m_logger.Debug(uriString);
@@ -604,7 +614,7 @@ namespace AzureADXS.Logic
             {
                 // The type cast segment limits members to groups, and $select keeps only the id
                 // and name.
-                string nestedGroupVersionUri = $"https://graph.microsoft.com/v1.0/groups/{groupId}/members/microsoft.graph.group?$select=id,displayName";
+                string nestedGroupVersionUri = $"{GraphUrl}/v1.0/groups/{groupId}/members/microsoft.graph.group?$select=id,displayName";
                 if (ExtendedLoggingEnabled)
                 {
                     m_logger.Debug(nestedGroupVersionUri);
@@ -684,7 +694,7 @@ namespace AzureADXS.Logic
         /// </summary>
         public List<AzureUser> GetGroupUserMembers(string groupId)
         {
-            string uriString = $"https://graph.microsoft.com/v1.0/groups/{groupId}/members/microsoft.graph.user";
+            string uriString = $"{GraphUrl}/v1.0/groups/{groupId}/members/microsoft.graph.user";
             if (ExtendedLoggingEnabled)
             {
                 m_logger.Debug(uriString);
@@ -767,7 +777,7 @@ namespace AzureADXS.Logic
             {
                 return Task.Run(() =>
                 {
-                    string uriString = $"https://graph.microsoft.com/v1.0/groups/{groupId}/members";
+                    string uriString = $"{GraphUrl}/v1.0/groups/{groupId}/members";
                     // The caller's property names go straight into $select. Objects returned
                     // without the properties asked for simply yield fewer pairs.
                     uriString += $"?$select={String.Join(",", lstUserProperties)}";
@@ -1040,7 +1050,7 @@ namespace AzureADXS.Logic
 
         public byte[] GetUserPhoto(string userId, int timeoutSec = 15)
         {
-            string uriString = $"https://graph.microsoft.com/v1.0/users/{userId}/photo/$value";
+            string uriString = $"{GraphUrl}/v1.0/users/{userId}/photo/$value";
             if (ExtendedLoggingEnabled)
             {
                 m_logger.Debug(uriString);
@@ -1091,7 +1101,7 @@ namespace AzureADXS.Logic
         {
             List<AzureUser> resultAzureUsers = new List<AzureUser>();
             string uriString =
-                "https://graph.microsoft.com/v1.0/users";
+                $"{GraphUrl}/v1.0/users";
             if (ExtendedLoggingEnabled)
             {
                 m_logger.Debug(uriString);
@@ -1148,7 +1158,7 @@ namespace AzureADXS.Logic
         public List<AzureRoom> GetAllRooms()
         {
             List<AzureRoom> resultAzureRooms = new List<AzureRoom>();
-            string uriString = "https://graph.microsoft.com/v1.0/places/microsoft.graph.room";
+            string uriString = $"{GraphUrl}/v1.0/places/microsoft.graph.room";
 
             if (ExtendedLoggingEnabled)
             {
@@ -1212,7 +1222,7 @@ namespace AzureADXS.Logic
         {
             List<AzureCalendarEvent> resultAzureCalendarEvents = new List<AzureCalendarEvent>();
             string uriString =
-                $"https://graph.microsoft.com/v1.0/users/{userId}/calendar/events";
+                $"{GraphUrl}/v1.0/users/{userId}/calendar/events";
 
             // use query parameter "filter" to filter the results
             if (minUtcEndDate != null || maxUtcStartDate != null)
