@@ -10,8 +10,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using RestSharp;
 using RestSharp.Serializers.NewtonsoftJson;
-using AAdxsLogger = log4net.ILog;
-using AAdxsLogManager = log4net.LogManager;
+using log4net;
 
 namespace AzureADXS.Logic
 {
@@ -106,7 +105,7 @@ namespace AzureADXS.Logic
             return ((DateTime.Now - m_tokenTime).TotalSeconds < m_tokenLiveTimeSec - 60);
         }
 
-        private static readonly AAdxsLogger m_logger = AAdxsLogManager.GetLogger("AXS");
+        private static readonly ILog m_logger = LogManager.GetLogger("AXS");
 
         private RestClient NewRestClient(string url)
         {
