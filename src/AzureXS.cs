@@ -613,16 +613,16 @@ namespace AzureADXS.Logic
             {
                 // The type cast segment limits members to groups, and $select keeps only the id
                 // and name.
-                string nestedGroupVersionUri = $"{GraphUrl}/v1.0/groups/{groupId}/members/microsoft.graph.group?$select=id,displayName";
+                string nestedGroupUri = $"{GraphUrl}/v1.0/groups/{groupId}/members/microsoft.graph.group?$select=id,displayName";
                 if (ExtendedLoggingEnabled)
                 {
-                    m_logger.Debug(nestedGroupVersionUri);
+                    m_logger.Debug(nestedGroupUri);
                 }
 
                 List<string> resultGroupIds = new List<string>();
                 do
                 {
-                    var client = NewRestClient(nestedGroupVersionUri);
+                    var client = NewRestClient(nestedGroupUri);
 
                     RestRequest request = new RestRequest().AddHeader("Authorization", "Bearer " + m_accessToken);
                     RestResponse<AzureGroupIdResponse> response = client.ExecuteGet<AzureGroupIdResponse>(request);
@@ -643,13 +643,13 @@ namespace AzureADXS.Logic
                         resultGroupIds.Add(resultGroupId.id);
                     }
 
-                    nestedGroupVersionUri = azGroupResponse.odata_nextLink;
-                    if (ExtendedLoggingEnabled && !string.IsNullOrEmpty(nestedGroupVersionUri))
+                    nestedGroupUri = azGroupResponse.odata_nextLink;
+                    if (ExtendedLoggingEnabled && !string.IsNullOrEmpty(nestedGroupUri))
                     {
-                        m_logger.Debug("next link Url: " + nestedGroupVersionUri);
+                        m_logger.Debug("next link Url: " + nestedGroupUri);
                     }
                     
-                } while (nestedGroupVersionUri != null);
+                } while (nestedGroupUri != null);
 
                 return resultGroupIds;
             }
@@ -804,7 +804,7 @@ namespace AzureADXS.Logic
                         // The flag starts false for each page. After that it changes only when an
                         // "@odata.type" property is read, so properties before that key inherit
                         // the previous object's state.
-                        bool isMicroSoftGraphUser = false;
+                        bool isMicrosoftGraphUser = false;
 
                         // The member list holds users and groups mixed together. Each object's
                         // properties are read in order, and only those seen while the last
@@ -828,41 +828,41 @@ namespace AzureADXS.Logic
                                     // dropped.
                                     if (jprop.Value.HasValues)
                                     {
-                                        List<KeyValuePair<string, object>> lstA = null;
-                                        string sA = "";
-                                        foreach (var thing in jprop.Value.Children())
+                                        List<KeyValuePair<string, object>> lstNestedProperties = null;
+                                        string joinedValues = "";
+                                        foreach (var childToken in jprop.Value.Children())
                                         {
-                                            if (thing.GetType() == typeof(JProperty))
+                                            if (childToken.GetType() == typeof(JProperty))
                                             {
-                                                JProperty jtUserDisplayName = (JProperty)thing;
-                                                string jtUpropertyName = jtUserDisplayName.Name;
-                                                object jguiDValue = jtUserDisplayName.Value;
-                                                if (lstA == null)
+                                                JProperty jNestedProperty = (JProperty)childToken;
+                                                string nestedPropertyName = jNestedProperty.Name;
+                                                object nestedPropertyValue = jNestedProperty.Value;
+                                                if (lstNestedProperties == null)
                                                 {
-                                                    lstA = new List<KeyValuePair<string, object>>();
+                                                    lstNestedProperties = new List<KeyValuePair<string, object>>();
                                                 }
 
-                                                lstA.Add(new KeyValuePair<string, object>(jtUpropertyName, jguiDValue));
+                                                lstNestedProperties.Add(new KeyValuePair<string, object>(nestedPropertyName, nestedPropertyValue));
                                             }
-                                            else if (thing.GetType() == typeof(JValue))
+                                            else if (childToken.GetType() == typeof(JValue))
                                             {
                                                 // The separator goes only between values, so one
                                                 // value gives no ";" and no values give "".
-                                                if (!"".Equals(sA))
+                                                if (!"".Equals(joinedValues))
                                                 {
-                                                    sA += ";";
+                                                    joinedValues += ";";
                                                 }
-                                                sA += (Convert.ChangeType(thing, typeof(string)))?.ToString();
+                                                joinedValues += (Convert.ChangeType(childToken, typeof(string)))?.ToString();
                                             }
                                         }
 
-                                        if (lstA == null)
+                                        if (lstNestedProperties == null)
                                         {
-                                            propValue = sA;
+                                            propValue = joinedValues;
                                         }
                                         else
                                         {
-                                            propValue = lstA;
+                                            propValue = lstNestedProperties;
                                         }
 
                                     }
@@ -880,11 +880,11 @@ namespace AzureADXS.Logic
                                     //A reference in proper notation: https://learn.microsoft.com/en-us/graph/api/user-list?view=graph-rest-1.0&tabs=http#response
                                     if (propName == "@odata.type")
                                     {
-                                        isMicroSoftGraphUser =
+                                        isMicrosoftGraphUser =
                                             propValue.ToString() == "#microsoft.graph.user";
                                     }
 
-                                    if (isMicroSoftGraphUser)
+                                    if (isMicrosoftGraphUser)
                                     {
                                         lstUserResponseProperties.Add(
                                             new KeyValuePair<string, object>(propName, propValue));
@@ -923,11 +923,11 @@ namespace AzureADXS.Logic
             }
         }
 
-        private void LogApplicationIdAndNameList(List<AzureApplicationIdAndName> lastAzNameId)
+        private void LogApplicationIdAndNameList(List<AzureApplicationIdAndName> lstAzNameId)
         {
             StringBuilder sB = new StringBuilder();
             bool first = true;
-            foreach (var x in lastAzNameId)
+            foreach (var x in lstAzNameId)
             {
                 if (first)
                 {
