@@ -74,7 +74,6 @@ namespace AzureADXS.Logic
 
         /// <summary>
         /// Indicates which additional information might be logged while using this class.
-        /// Used in combination with AzConst.
         /// </summary>
         public int LogFlags { get; set; }
 
@@ -284,7 +283,7 @@ namespace AzureADXS.Logic
             do
             {
                 var client = NewRestClient(uriString);
-                                RestRequest request = new RestRequest().
+                RestRequest request = new RestRequest().
                     AddHeader("Authorization", "Bearer " + AccessToken);
 
                 RestResponse<AzureApplicationExtProperties> response =
@@ -599,8 +598,7 @@ namespace AzureADXS.Logic
             // Task.WhenAll rethrows if any group's task failed, so one failing group fails the
             // whole call. ToDictionary throws if the same group id is passed twice.
             KeyValuePair<string, List<AzureUser>>[] users = await Task.WhenAll(awaitTasks);
-            return new List<KeyValuePair<string, List<AzureUser>>>(users)
-                .ToDictionary((x) => x.Key, (x) => x.Value);
+            return users.ToDictionary((x) => x.Key, (x) => x.Value);
         }
         
 
@@ -674,8 +672,7 @@ namespace AzureADXS.Logic
                 return Task.Run(() =>
                 {
                     List<AzureUser> lstUsers = GetGroupUserMembers(groupId);
-                    KeyValuePair<string, List<AzureUser>> result = new KeyValuePair<string, List<AzureUser>>(groupId, lstUsers);
-                    return result;
+                    return new KeyValuePair<string, List<AzureUser>>(groupId, lstUsers);
                 });
             }
             catch (Exception e)
